@@ -861,13 +861,13 @@ namespace MR51eAssignAddress
         }
 
         /// <summary>
-        /// Classifies an address by its first octet. Below 127 is A, below 192 is B, below 239 is
-        /// C, and anything else is AddrClassNone. So 127 counts as B and 10 counts as A.
+        /// Classifies an address by its first octet. Up to 127 is A, below 192 is B, below 224 is
+        /// C, and anything else is AddrClassNone. So 127 counts as A and 10 counts as A.
         /// </summary>
         private IpAddressClass IpAddrBytesToClassType(byte[] AddressBytes)
         {
             IpAddressClass retVal = IpAddressClass.AddrClassNone;
-            if (AddressBytes[0] < 127)
+            if (AddressBytes[0] < 128)
             {
                 retVal = IpAddressClass.AddrClassA;
             }
@@ -875,7 +875,7 @@ namespace MR51eAssignAddress
             {
                 retVal = IpAddressClass.AddrClassB;
             }
-            else if (AddressBytes[0] < 239)
+            else if (AddressBytes[0] < 224)
             {
                 retVal = IpAddressClass.AddrClassC;
             }
@@ -1030,7 +1030,7 @@ namespace MR51eAssignAddress
 
         private void MACAddressToSet_Validating(object sender, System.ComponentModel.CancelEventArgs e)
         {
-            if (!ValidMACAddress(MACAddressToSet.Text))
+            if (!IsFormClosing() && !ValidMACAddress(MACAddressToSet.Text))
             {
                 e.Cancel = true;
                 MACAddressToSet.Select(0, MACAddressToSet.Text.Length);
