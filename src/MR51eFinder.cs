@@ -862,7 +862,7 @@ namespace MR51eAssignAddress
 
         /// <summary>
         /// Classifies an address by its first octet. Up to 127 is A, below 192 is B, below 224 is
-        /// C, and anything else is AddrClassNone. So 127 counts as A and 10 counts as A.
+        /// C, and anything else is AddrClassNone. So 127 counts as A and 230 counts as none.
         /// </summary>
         private IpAddressClass IpAddrBytesToClassType(byte[] AddressBytes)
         {
