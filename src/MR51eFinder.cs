@@ -73,7 +73,7 @@ namespace MR51eAssignAddress
             if (MscDhcpServerExist())
             {
                 InitializeComponent();
-                InitMscDchpServer();
+                InitMscDhcpServer();
                 physAddressInProgress = new PhysicalAddress(initBytes);
                 currentAddrClass = IpAddressClass.AddrClassNone;
             }
@@ -84,7 +84,7 @@ namespace MR51eAssignAddress
         }
 
         // Set up the DHCP Server
-        private void InitMscDchpServer()
+        private void InitMscDhcpServer()
         {
             // create a MscDhcpServer instance
             mscServer = new MSCDhcpServer();
