@@ -104,19 +104,19 @@ namespace MR51eAssignAddress
         /// </summary>
         private bool MscDhcpServerExist()
         {
-            bool failed = false;
+            bool found = false;
             string path = Application.StartupPath + @"\MscDhcpServer.dll";
 
             if (File.Exists(path))
             {
-                failed = true;
+                found = true;
             }
             else
             {
                 MessageBox.Show("Cannot Find " + path);
             }
 
-            return failed;
+            return found;
         }
 
         protected override void Dispose(bool disposing)
