@@ -628,12 +628,9 @@ namespace MR51eAssignAddress
                     else
                     {
                         DataGridViewRowCollection rows = reservationList.Rows;
-                        string[] values = new string[] { reservation.MACAddress.ToString(), reservation.IPAddress.ToString(),
-                        reservation.subnetMask.ToString(), reservation.defGateway.ToString() };
-                        
+
                         foreach (DataGridViewRow row in rows)
                         {    try{
-                                String cellText = Convert.ToString(row.Cells[0].Value);
                                 if (String.Compare(row.Cells[0].FormattedValue.ToString(), reservation.MACAddress.ToString()) == 0)
                                 {                                
                                     row.Cells[4].Value = true;
@@ -999,7 +996,7 @@ namespace MR51eAssignAddress
             try
             {
                 ipAddr = ipAddr.Replace(",", ".");
-                IPAddress ipaddr = IPAddress.Parse(ipAddr.Replace(" ", ""));
+                IPAddress.Parse(ipAddr.Replace(" ", ""));
             }
             catch (ArgumentNullException e)
             {
@@ -1047,10 +1044,9 @@ namespace MR51eAssignAddress
         /// </summary>
         private bool ValidMACAddress(string MACAddr)
         {
-            PhysicalAddress MACaddr;
             try
             {
-                MACaddr = PhysicalAddress.Parse(MACAddr);
+                PhysicalAddress.Parse(MACAddr);
             }
             catch (ArgumentNullException e)
             {
